@@ -33,9 +33,7 @@ namespace SmithAndSaga
 
             // The workbench is taken from the first recipe that uses it. When none exists no
             // recipe is created and stations stay unset.
-            var workbench = db.m_recipes
-                .Where(r => r != null && r.m_craftingStation != null && r.m_craftingStation.m_name == "$piece_workbench")
-                .Select(r => r.m_craftingStation).FirstOrDefault();
+            var workbench = Workbench(db);
 
             if (SnS.UnlockWood.Value)
             {
@@ -181,9 +179,7 @@ namespace SmithAndSaga
             var db = ObjectDB.instance;
             var enabled = List(SnS.SeasonalItems.Value);
 
-            var workbench = db.m_recipes
-                .Where(r => r != null && r.m_craftingStation != null && r.m_craftingStation.m_name == "$piece_workbench")
-                .Select(r => r.m_craftingStation).FirstOrDefault();
+            var workbench = Workbench(db);
 
             var report = new List<string>();
 
@@ -221,6 +217,16 @@ namespace SmithAndSaga
                 seasonReported = true;
                 SnS.Log.LogInfo("Seasonal groups:\n" + (report.Count > 0 ? string.Join("\n", report.ToArray()) : "  (none)"));
             }
+        }
+
+        /// <summary>
+        /// The workbench is taken from the first recipe that uses it; null when none does.
+        /// </summary>
+        internal static CraftingStation Workbench(ObjectDB db)
+        {
+            return db.m_recipes
+                .Where(r => r != null && r.m_craftingStation != null && r.m_craftingStation.m_name == "$piece_workbench")
+                .Select(r => r.m_craftingStation).FirstOrDefault();
         }
 
         private static ItemDrop Drop(ObjectDB db, string name)

@@ -376,15 +376,3 @@ internal static class SwapRuntime
         }
     }
 }
-
-internal class MotionDef
-{
-    public string Key;
-    public string Label;
-    public bool Secondary;
-    public float Min;
-    public float Max;
-    public float Step;
-    public Func<Attack, float> Get;
-    public Action<Attack, float> Set;
-}
