@@ -123,7 +123,7 @@ namespace SmithAndSaga
             static void Postfix(int ___m_selectionIndex) { Ui.OnSkillClicked(___m_selectionIndex); }
         }
 
-        // Skill editor tab, created from the crafting panel update.
+        // Equipment editor tab, created from the crafting panel update.
         [HarmonyPatch(typeof(InventoryGui), "UpdateCraftingPanel")]
         static class CraftingPanel
         {

@@ -38,7 +38,7 @@ namespace SmithAndSaga
 
         /// <summary>
         /// Each section is a "[Prefab]" header line followed by "key = value" lines. Keys are
-        /// "stat", "dmg.type", "dmgLv.type", "res.Type" or "staminaMod.kind", and LoadBaked reads
+        /// "stat", "dmg.type", "dmgLv.type", "res.Type" or "staminaMod.kind", and Load reads
         /// each value as one float.
         /// </summary>
         private const string BakedText =
@@ -244,17 +244,23 @@ namespace SmithAndSaga
         /// </summary>
         public static int OverrideCount => overrides.Count;
 
+        /// <summary>
+        /// Reads the baked table, then every saved file in Folder, so a saved section replaces the
+        /// baked one.
+        /// </summary>
         public static void LoadAll()
         {
-            LoadBaked();
+            Load(BakedText);
+            if (Directory.Exists(Folder))
+                foreach (string file in Directory.GetFiles(Folder, "*.cfg")) Load(File.ReadAllText(file));
         }
 
-        private static void LoadBaked()
+        private static void Load(string text)
         {
             Dictionary<string, float> current = null;
             // The parser is line-based. Lines are trimmed and blank ones skipped. A repeated
             // header makes a new dictionary that replaces the earlier one, so its keys are lost.
-            foreach (string raw in BakedText.Split('\n'))
+            foreach (string raw in text.Split('\n'))
             {
                 string line = raw.Trim();
                 if (line.Length == 0) continue;
@@ -279,7 +285,19 @@ namespace SmithAndSaga
             }
         }
 
-        public static void Save(string prefab) { }
+        /// <summary>
+        /// Writes the item's overrides to Folder/&lt;prefab&gt;.cfg in the baked table's format. An
+        /// item with no overrides gets its bare header, which empties the baked section on the next
+        /// load, so a reset is kept as well.
+        /// </summary>
+        public static void Save(string prefab)
+        {
+            Dictionary<string, float> ov;
+            overrides.TryGetValue(prefab, out ov);
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path.Combine(Folder, prefab + ".cfg"), "[" + prefab + "]\n" + string.Concat(
+                (ov ?? new Dictionary<string, float>()).Select(kv => kv.Key + " = " + kv.Value.ToString(CultureInfo.InvariantCulture) + "\n")));
+        }
 
         /// <summary>
         /// Works on a copy of the set, then clears it. Any name added while the loop runs is

@@ -36,7 +36,27 @@ namespace SmithAndSaga {
 
     // ---------------- tab / groups ----------------
 
+    // 製作・強化タブの横に「編集」タブを一度だけ作り、製作パネルの CanvasGroup を押さえる。
+    // The tab is shown only while the player is at a crafting station, where the editor can open.
     public static void EnsureTab(InventoryGui gui) {
+      if (editTab == null && gui.m_tabCraft != null && gui.m_tabUpgrade != null) {
+        GameObject go = Object.Instantiate(gui.m_tabCraft.gameObject, gui.m_tabCraft.transform.parent);
+        go.name = "SmithAndSaga_EditTab";
+        SkillUi.Strip(go);
+        editTab = go.GetComponent<Button>();
+        // A fresh event drops the craft tab's own click action.
+        editTab.onClick = new Button.ButtonClickedEvent();
+        editTab.onClick.AddListener(OpenEditor);
+        foreach (TMPro.TMP_Text t in go.GetComponentsInChildren<TMPro.TMP_Text>(true)) t.text = "編集";
+        // One tab step past the upgrade tab: with the craft tab at x 0 and upgrade at 124, it sits at 248.
+        Vector2 craft = ((RectTransform)gui.m_tabCraft.transform).anchoredPosition;
+        Vector2 upgrade = ((RectTransform)gui.m_tabUpgrade.transform).anchoredPosition;
+        ((RectTransform)go.transform).anchoredPosition = upgrade + (upgrade - craft);
+        craftingGroup = gui.m_crafting.GetComponent<CanvasGroup>();
+        if (craftingGroup == null) craftingGroup = gui.m_crafting.gameObject.AddComponent<CanvasGroup>();
+      }
+      if (editTab != null)
+        editTab.gameObject.SetActive(Player.m_localPlayer != null && Player.m_localPlayer.GetCurrentCraftingStation() != null);
     }
 
     // 施設の製作レシピに出る編集可能な装備を、カテゴリ・施設レベル・名前の順に並べる
