@@ -74,8 +74,10 @@ namespace SmithAndSaga
         public static void Load()
         {
             // Each line has the form "group.key = value". If a key appears twice, the later line
-            // wins.
-            foreach (string line in ("Axes.primary.finisher = 1\n" +
+            // wins. motion.cfg, once written, is read in place of the baked lines, so a baked
+            // override the player reset stays reset.
+            foreach (string line in (System.IO.File.Exists(FilePath) ? System.IO.File.ReadAllText(FilePath) :
+                                     "Axes.primary.finisher = 1\n" +
                                      "Axes.secondary.damage = 2\n" +
                                      "Axes.secondary.force = 1\n" +
                                      "Axes.secondary.stagger = 2\n" +
@@ -103,7 +105,17 @@ namespace SmithAndSaga
                     overrides[l.Substring(0, eq).Trim()] = value;
             }
         }
-        public static void SaveIfDirty() { }
+        /// <summary>
+        /// Writes every override to motion.cfg, one "group.key = value" line each, when any has
+        /// changed since the last save.
+        /// </summary>
+        public static void SaveIfDirty()
+        {
+            if (!dirty) return;
+            dirty = false;
+            System.IO.Directory.CreateDirectory(SnS.DataFolder);
+            System.IO.File.WriteAllLines(FilePath, overrides.Select(kv => kv.Key + " = " + kv.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
+        }
 
         public static void Apply(ObjectDB db)
         {

@@ -39,6 +39,7 @@ namespace SmithAndSaga {
                 if (rowWidth < 0f) {
                     foreach (var go in elements) if (go != null) { rowWidth = (go.transform as RectTransform).rect.width; break; }
                 }
+                Widen(d);
 
                 // Pairs rows and skills by index and stops at the shorter list.
                 for (int i = 0; i < elements.Count && i < skills.Count; i++) {
@@ -56,6 +57,7 @@ namespace SmithAndSaga {
                     // different skill.
                     r.Skill = skills[i];
                 }
+                Layout(d, elements);
 
                 EnsureExp(d);
                 Refresh();

@@ -126,8 +126,9 @@ namespace SmithAndSaga {
       }
     }
 
+    // ゲームのスキル画面が出ている間 (インベントリ表示中で、最後に setup したダイアログがアクティブ)。
     private static bool SkillsVisible() {
-      return false;
+      return InventoryGui.IsVisible() && skillsDialog != null && skillsDialog.gameObject.activeInHierarchy;
     }
 
     public static void OnSkillClicked(int idx) {
@@ -512,7 +513,7 @@ namespace SmithAndSaga {
 
     // スキル画面の下に出すパネル。
     //  1) 選択中のスキルを決定すると、その武器種の速度画面に切り替わる
-    //  2) 速度画面では攻撃モーション速度と、スキルレベルに応じた現在の適用率を表示する
+    //  2) 速度画面では攻撃モーション速度と攻撃倍率の行、スキルレベルに応じた現在の適用率を表示する
     private static void SkillWindow(int id) {
       Skills.Skill sk = SelectedSkill();
       Player player = Player.m_localPlayer;
@@ -534,15 +535,23 @@ namespace SmithAndSaga {
         return;
       }
 
-      // speedSkill is only set after the ContainsKey check, so this lookup finds its key.
-      ConfigEntry<float> entry = SnS.AnimSpeed[speedSkill];
       GUILayout.Label(SkillName(speedSkill) + " の調整", headStyle);
       skillScroll = GUILayout.BeginScrollView(skillScroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar);
       // With no player, progress is taken as full (1).
       float prog = player != null ? Combat.SkillProgress(player, speedSkill) : 1f;
       GUILayout.Label("■ 攻撃モーション速度", headStyle);
       GUILayout.Label("編集した速度はスキル" + SnS.SkillSpeedCap.Value.ToString("0") + "で最大まで適用されます（スキル0では×1.00）。現在の適用率: " + (prog * 100f).ToString("0") + "%", smallStyle);
-      GUILayout.Label("現在の速度: ×" + Combat.SpeedAt(entry.Value, prog).ToString("0.00"), smallStyle);
+      // 両手武器を分けるスキルは、片手と両手それぞれに速度と倍率の行を出す。
+      string[] hands = System.Array.IndexOf(SnS.SplitTwoHanded, speedSkill) >= 0 ? new[] { "片手 ", "両手 " } : new[] { string.Empty };
+      for (int i = 0; i < hands.Length; i++) {
+        SpeedRow(hands[i] + "通常攻撃", Combat.SpeedEntry(speedSkill, i == 1, false), prog);
+        SpeedRow(hands[i] + "副次攻撃", Combat.SpeedEntry(speedSkill, i == 1, true), prog);
+      }
+      GUILayout.Label("■ 攻撃倍率", headStyle);
+      for (int i = 0; i < hands.Length; i++) {
+        string group = Motion.Group(speedSkill, i == 1);
+        foreach (MotionDef d in Motion.Defs) if (Motion.Has(group, d)) MotionRow(hands[i] + d.Label, group, d);
+      }
       GUILayout.EndScrollView();
 
       GUILayout.BeginHorizontal();
@@ -564,6 +573,24 @@ namespace SmithAndSaga {
       if (GUILayout.Button("戻す", btnStyle, GUILayout.Width(52))) nv = 1f;
       GUILayout.EndHorizontal();
       if (Mathf.Abs(nv - cur) > 0.0001f) entry.Value = nv;
+    }
+
+    // 武器種 (group) ごとの攻撃倍率の行。Min..Max を Step 刻みで動かし、変えたときだけ書く。
+    private static void MotionRow(string label, string group, MotionDef d) {
+      bool ovr = Motion.IsOverridden(group, d);
+      float cur = Motion.Current(group, d);
+      GUILayout.BeginHorizontal();
+      GUILayout.Label(label + (ovr ? " *" : string.Empty), labelStyle, GUILayout.Width(220));
+      float nv = Mathf.Round(GUILayout.HorizontalSlider(cur, d.Min, d.Max, GUILayout.ExpandWidth(true)) / d.Step) * d.Step;
+      GUILayout.Label("×" + nv.ToString("0.00"), valueStyle, GUILayout.Width(64));
+      if (GUILayout.Button("−", btnStyle, GUILayout.Width(28))) nv = Mathf.Max(d.Min, cur - d.Step);
+      if (GUILayout.Button("+", btnStyle, GUILayout.Width(28))) nv = Mathf.Min(d.Max, cur + d.Step);
+      GUI.enabled = ovr;
+      bool reset = GUILayout.Button("戻す", btnStyle, GUILayout.Width(52));
+      GUI.enabled = true;
+      GUILayout.EndHorizontal();
+      if (reset) Motion.Reset(group, d);
+      else if (Mathf.Abs(nv - cur) > 0.0001f) Motion.Set(group, d, nv);
     }
   }
 }
