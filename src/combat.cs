@@ -213,11 +213,10 @@ internal static class Combat
                 if (swap)
                 {
                     Attack applied;
-                    // The stored clone is reused while it is still installed and has the source's
-                    // animation, so repeated calls keep one Attack per prefab; if the shared data
-                    // holds any other attack or the source changed, a fresh clone is installed.
-                    if (!appliedSecondary.TryGetValue(prefab.name, out applied) || shared.m_secondaryAttack != applied
-                        || applied.m_attackAnimation != sourceAttack.m_attackAnimation)
+                    // The stored clone is reused while it is still installed, so repeated calls
+                    // keep one Attack per prefab; if the shared data holds any other attack, a
+                    // fresh clone is installed.
+                    if (!appliedSecondary.TryGetValue(prefab.name, out applied) || shared.m_secondaryAttack != applied)
                     {
                         applied = sourceAttack.Clone();
                         appliedSecondary[prefab.name] = applied;

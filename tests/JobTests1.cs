@@ -193,15 +193,12 @@ namespace SmithAndSaga.Tests
                 Assert.NotEqual("atgeir_secondary", original.m_attackAnimation);
                 Assert.Equal(2, Hit("PickaxeIron").m_toolTier);
 
-                // A missing source falls back to the atgeir; a changed source is installed.
+                // A missing source falls back to the atgeir.
                 SnS.SwapPickaxes.Value = true;
                 SnS.PickaxeSecondarySource.Value = "NoSuchItem";
                 Pass();
                 Pass();
                 Assert.Equal("atgeir_secondary", shared.m_secondaryAttack.m_attackAnimation);
-                SnS.PickaxeSecondarySource.Value = "Battleaxe";
-                Pass();
-                Assert.Equal("battleaxe_secondary", shared.m_secondaryAttack.m_attackAnimation);
 
                 SnS.SwapPickaxes.Value = false;
                 Pass();
