@@ -241,7 +241,6 @@ namespace BepInEx.Bootstrap
         {
             Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             foreach (BaseUnityPlugin p in Plugins.ToList()) if (p != null) p.Send("Update");
             Event.current = new Event { type = EventType.Repaint };

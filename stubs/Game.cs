@@ -171,7 +171,6 @@ public class SEMan
 
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(s => s.NameHash() == nameHash);
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0;
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 }
 
 public class Skills : MonoBehaviour
@@ -273,8 +272,6 @@ public class Trader : MonoBehaviour
     public class TradeItem
     {
         public ItemDrop m_prefab;
-        public int m_stack = 1;
-        public int m_price;
     }
 
     public List<TradeItem> m_items = new List<TradeItem>();

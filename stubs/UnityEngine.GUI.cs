@@ -171,7 +171,7 @@ namespace UnityEngine.UI
 {
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, selectedColor;
+        public Color highlightedColor, selectedColor;
     }
 
     public class Graphic : EventSystems.UIBehaviour
@@ -203,7 +203,6 @@ namespace UnityEngine.UI
     public class ScrollRect : EventSystems.UIBehaviour
     {
         public RectTransform viewport;
-        public RectTransform content;
     }
 
     public class GraphicRaycaster : EventSystems.UIBehaviour { }

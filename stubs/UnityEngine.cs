@@ -467,7 +467,6 @@ namespace UnityEngine
         public static float Floor(float v) => (float)Math.Floor(v);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static float Ceil(float v) => (float)Math.Ceiling(v);
-        public static int CeilToInt(float v) => (int)Math.Ceiling(v);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1754944E-38f * 8f);
@@ -478,7 +477,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
     }
 
@@ -509,7 +507,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
         public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < colors.Length; i++) pixels[i] = new Color(colors[i].r / 255f, colors[i].g / 255f, colors[i].b / 255f, colors[i].a / 255f);
