@@ -182,7 +182,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void SwapFollowsItsSourceAndSwitchedOffPutsTheOriginalBack()
+        public void SwapFallsBackToAnotherSourceAndSwitchedOffPutsTheOriginalBack()
         {
             var shared = Host.Shared("PickaxeIron");
             try
