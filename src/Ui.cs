@@ -502,8 +502,9 @@ namespace SmithAndSaga {
       GUILayout.EndVertical();
       // slider + nudge buttons
       float nv = GUILayout.HorizontalSlider(cur, min, max, GUILayout.MinWidth(140), GUILayout.ExpandWidth(true));
-      // Snaps to Step. For Step 0.5, a value of 3.26 becomes 3.5.
-      if (d.Step > 0f) nv = Mathf.Round(nv / d.Step) * d.Step;
+      // Snaps to Step once the slider has moved, so a stored value off the grid stays as it is.
+      // For Step 0.5, a value of 3.26 becomes 3.5.
+      if (d.Step > 0f && nv != cur) nv = Mathf.Round(nv / d.Step) * d.Step;
       GUILayout.Label(Fmt(d, nv), valueStyle, GUILayout.Width(70));
       GUILayout.Label("(元 " + Fmt(d, orig) + ")", smallStyle, GUILayout.Width(90));
       // The nudge buttons step from the stored value, not the slider value, and stay within
@@ -585,7 +586,8 @@ namespace SmithAndSaga {
       GUILayout.BeginHorizontal();
       GUILayout.Label(label, labelStyle, GUILayout.Width(220));
       float cur = entry.Value;
-      float nv = Mathf.Round(GUILayout.HorizontalSlider(cur, 0.25f, 3.0f, GUILayout.ExpandWidth(true)) * 20f) / 20f;
+      float nv = GUILayout.HorizontalSlider(cur, 0.25f, 3.0f, GUILayout.ExpandWidth(true));
+      if (nv != cur) nv = Mathf.Round(nv * 20f) / 20f;
       GUILayout.Label("×" + nv.ToString("0.00"), valueStyle, GUILayout.Width(64));
       GUILayout.Label("(今 ×" + Combat.SpeedAt(nv, prog).ToString("0.00") + ")", smallStyle, GUILayout.Width(84));
       if (GUILayout.Button("−", btnStyle, GUILayout.Width(28))) nv = Mathf.Max(0.25f, cur - 0.05f);
@@ -601,7 +603,8 @@ namespace SmithAndSaga {
       float cur = Motion.Current(group, d);
       GUILayout.BeginHorizontal();
       GUILayout.Label(label + (ovr ? " *" : string.Empty), labelStyle, GUILayout.Width(220));
-      float nv = Mathf.Round(GUILayout.HorizontalSlider(cur, d.Min, d.Max, GUILayout.ExpandWidth(true)) / d.Step) * d.Step;
+      float nv = GUILayout.HorizontalSlider(cur, d.Min, d.Max, GUILayout.ExpandWidth(true));
+      if (nv != cur) nv = Mathf.Round(nv / d.Step) * d.Step;
       GUILayout.Label("×" + nv.ToString("0.00"), valueStyle, GUILayout.Width(64));
       if (GUILayout.Button("−", btnStyle, GUILayout.Width(28))) nv = Mathf.Max(d.Min, cur - d.Step);
       if (GUILayout.Button("+", btnStyle, GUILayout.Width(28))) nv = Mathf.Min(d.Max, cur + d.Step);

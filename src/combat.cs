@@ -67,10 +67,12 @@ internal static class Combat
     };
 
     /// <summary>
-    /// Both tables are keyed by prefab name and persist across calls to ApplySecondarySwaps.
+    /// The tables are keyed by prefab name and persist across calls to ApplySecondarySwaps.
+    /// appliedSource holds the source attack each installed clone was made from.
     /// </summary>
     static readonly Dictionary<string, Attack> originalSecondary = new Dictionary<string, Attack>();
     static readonly Dictionary<string, Attack> appliedSecondary = new Dictionary<string, Attack>();
+    static readonly Dictionary<string, Attack> appliedSource = new Dictionary<string, Attack>();
     static bool swapReported;
 
     public static float SkillProgress(Character c, Skills.SkillType skill)
@@ -213,13 +215,15 @@ internal static class Combat
                 if (swap)
                 {
                     Attack applied;
-                    // The stored clone is reused while it is still installed, so repeated calls
-                    // keep one Attack per prefab; if the shared data holds any other attack, a
-                    // fresh clone is installed.
-                    if (!appliedSecondary.TryGetValue(prefab.name, out applied) || shared.m_secondaryAttack != applied)
+                    // The stored clone is reused while it is still installed and made from this
+                    // source, so repeated calls keep one Attack per prefab; if the shared data
+                    // holds any other attack or the source changed, a fresh clone is installed.
+                    if (!appliedSecondary.TryGetValue(prefab.name, out applied) || shared.m_secondaryAttack != applied
+                        || appliedSource[prefab.name] != sourceAttack)
                     {
                         applied = sourceAttack.Clone();
                         appliedSecondary[prefab.name] = applied;
+                        appliedSource[prefab.name] = sourceAttack;
                         shared.m_secondaryAttack = applied;
                     }
                     // Only swapped prefabs are listed, and the set is cleared at the start of each

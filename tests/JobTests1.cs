@@ -182,7 +182,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void SwapFallsBackToAnotherSourceAndSwitchedOffPutsTheOriginalBack()
+        public void SwapFallsBackToAnotherSourceFollowsAChangedOneAndSwitchedOffPutsTheOriginalBack()
         {
             var shared = Host.Shared("PickaxeIron");
             try
@@ -193,12 +193,20 @@ namespace SmithAndSaga.Tests
                 Assert.NotEqual("atgeir_secondary", original.m_attackAnimation);
                 Assert.Equal(2, Hit("PickaxeIron").m_toolTier);
 
-                // A missing source falls back to the atgeir.
+                // A missing source falls back to the atgeir; a changed source is installed.
                 SnS.SwapPickaxes.Value = true;
                 SnS.PickaxeSecondarySource.Value = "NoSuchItem";
                 Pass();
                 Pass();
                 Assert.Equal("atgeir_secondary", shared.m_secondaryAttack.m_attackAnimation);
+                SnS.PickaxeSecondarySource.Value = "Battleaxe";
+                Pass();
+                Assert.Equal("battleaxe_secondary", shared.m_secondaryAttack.m_attackAnimation);
+                Assert.Equal(4f, shared.m_secondaryAttack.m_attackStamina);
+                Assert.Equal(0f, Hit("PickaxeIron").m_damage.m_pierce);   // the new clone is matched while attacking
+                SnS.PickaxeSecondarySource.Value = "BattleaxeWood";
+                Pass();
+                Assert.Equal(0f, shared.m_secondaryAttack.m_attackStamina);
 
                 SnS.SwapPickaxes.Value = false;
                 Pass();

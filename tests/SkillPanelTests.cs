@@ -81,9 +81,12 @@ namespace SmithAndSaga.Tests
             string old = File.Exists(file) ? File.ReadAllText(file) : null;
             try
             {
+                overrides["Clubs.secondary.force"] = 2.33f;   // off the 0.05 step: a plain redraw keeps it
                 Open(Skills.SkillType.Clubs);
                 GUILayout.Press("決定");
                 Draw();
+                Draw();
+                Assert.Equal(2.33f, overrides["Clubs.secondary.force"]);
                 // Clubs.primary.finisher is a baked override (2.5); reset, the attack's own 2 is back.
                 GUILayout.Press("戻す", "片手 コンボ最後の一撃 倍率");
                 GUILayout.Slide("片手 副次攻撃 ダメージ倍率", 4.5f);
@@ -121,9 +124,12 @@ namespace SmithAndSaga.Tests
             float polearm0 = polearm.Value, sword2H0 = sword2H.Value, sword0 = SnS.AnimSpeedSecondary[Skills.SkillType.Swords].Value;
             try
             {
+                polearm.Value = 1.33f;   // off the 0.05 step: a plain redraw keeps it
                 Open(Skills.SkillType.Polearms);
                 GUILayout.Press("決定");
                 Draw();
+                Draw();
+                Assert.Equal(1.33f, polearm.Value);
                 GUILayout.Slide("通常攻撃", 1.5f);
                 Assert.DoesNotContain("両手", Draw());
                 Assert.Equal(1.5f, polearm.Value);
