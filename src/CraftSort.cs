@@ -125,16 +125,16 @@ namespace SmithAndSaga
                     return r != null && r.m_item != null ? CategoryRank(r.m_item.m_itemData.m_shared) : 999;
                 };
                 // Within one category, lower station levels come first.
-                Func<object, int> sta = o => { Recipe r = rec(o); return r != null ? r.m_minStationLevel : 0; };
+                Func<object, int> stationLevel = o => { Recipe r = rec(o); return r != null ? r.m_minStationLevel : 0; };
                 // Craftable entries get 0 and the rest 1. Without a CanCraft property, every entry
                 // gets 0 and nothing sinks.
-                Func<object, int> lak = o => pCanCraft != null && (bool)pCanCraft.GetValue(o, null) ? 0 : 1;
-                IOrderedEnumerable<object> primary = items.OrderBy(lak);
+                Func<object, int> uncraftable = o => pCanCraft != null && (bool)pCanCraft.GetValue(o, null) ? 0 : 1;
+                IOrderedEnumerable<object> primary = items.OrderBy(uncraftable);
                 IEnumerable<object> ordered;
                 switch (SnS.CraftSortMode.Value)
                 {
                     case 1: ordered = primary.ThenBy(name, NameComparer); break;
-                    case 2: ordered = primary.ThenBy(cat).ThenBy(sta).ThenBy(name, NameComparer); break;
+                    case 2: ordered = primary.ThenBy(cat).ThenBy(stationLevel).ThenBy(name, NameComparer); break;
                     default: ordered = primary.ThenBy(o => index[o]); break;
                 }
                 List<object> sorted = ordered.ToList();

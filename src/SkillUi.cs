@@ -79,7 +79,7 @@ namespace SmithAndSaga {
         }
 
         // World-space X span of a rect.
-        private static void Rect01(RectTransform rt, out float left, out float right) {
+        private static void XSpan(RectTransform rt, out float left, out float right) {
             var c = new Vector3[4];
             rt.GetWorldCorners(c);
             left = c[0].x;

@@ -186,7 +186,7 @@ internal static class SwapRuntime
         }
     }
 
-    static ItemDrop.ItemData W(Attack a)
+    static ItemDrop.ItemData WeaponOf(Attack a)
     {
         return fWeapon.GetValue(a) as ItemDrop.ItemData;
     }
@@ -260,7 +260,7 @@ internal static class SwapRuntime
     {
         static void Prefix(Attack __instance, out State __state)
         {
-            __state = Begin(__instance, W(__instance), false, true);
+            __state = Begin(__instance, WeaponOf(__instance), false, true);
         }
 
         static Exception Finalizer(State __state, Exception __exception)
@@ -275,7 +275,7 @@ internal static class SwapRuntime
     {
         static void Prefix(Attack __instance, out State __state)
         {
-            __state = Begin(__instance, W(__instance), true, false);
+            __state = Begin(__instance, WeaponOf(__instance), true, false);
         }
 
         static Exception Finalizer(State __state, Exception __exception)
@@ -300,7 +300,7 @@ internal static class SwapRuntime
                 {
                     return;
                 }
-                ItemDrop.ItemData weapon = W(__instance);
+                ItemDrop.ItemData weapon = WeaponOf(__instance);
                 Combat.SwapRule rule = Combat.RuleFor(weapon, __instance);
                 if (rule == null)
                 {
@@ -334,7 +334,7 @@ internal static class SwapRuntime
     {
         static void Prefix(Attack __instance, out State __state)
         {
-            __state = Begin(__instance, W(__instance), true, false);
+            __state = Begin(__instance, WeaponOf(__instance), true, false);
         }
 
         static Exception Finalizer(State __state, Exception __exception)
@@ -351,7 +351,7 @@ internal static class SwapRuntime
         {
             // Update and trail start swap effects only, with no damage filtering and no ammo
             // change.
-            __state = Begin(__instance, W(__instance), false, false);
+            __state = Begin(__instance, WeaponOf(__instance), false, false);
         }
 
         static Exception Finalizer(State __state, Exception __exception)
@@ -366,7 +366,7 @@ internal static class SwapRuntime
     {
         static void Prefix(Attack __instance, out State __state)
         {
-            __state = Begin(__instance, W(__instance), false, false);
+            __state = Begin(__instance, WeaponOf(__instance), false, false);
         }
 
         static Exception Finalizer(State __state, Exception __exception)

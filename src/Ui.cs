@@ -187,13 +187,13 @@ namespace SmithAndSaga {
         Transform el = elements[row].transform;
         // levelbar shows the raw level and levelbar_total shows the player's reported level. For a
         // raw level of 37.6, the text shows "37" and levelbar gets 0.376.
-        float props = p.GetSkills().GetSkillLevel(sk.m_info.m_skill);
+        float totalLevel = p.GetSkills().GetSkillLevel(sk.m_info.m_skill);
 
         // 現在レベルの整数
         Transform lvl = FindDeep(el, "leveltext");
         if (lvl != null) { var t = lvl.GetComponent<TMPro.TMP_Text>(); if (t != null) t.text = ((int)sk.m_level).ToString(); }
         SetBar(el, "levelbar", sk.m_level / 100f);
-        SetBar(el, "levelbar_total", props / 100f);
+        SetBar(el, "levelbar_total", totalLevel / 100f);
         SetBar(el, "currentlevel", sk.GetLevelPercentage());
         SkillUi.Refresh();
       } catch (System.Exception e) {
@@ -336,8 +336,8 @@ namespace SmithAndSaga {
           float top = (Screen.height - hi.y) / sc;
           // This is the panel's height. It is used only when it exceeds 100 units, which rejects
           // an unlaid-out panel.
-          float bot = (hi.y - lo.y) / sc;
-          if (bot > 100f) { y = top; h = bot; }
+          float height = (hi.y - lo.y) / sc;
+          if (height > 100f) { y = top; h = height; }
         }
       } catch { }
       h = Mathf.Max(h, 640f);
@@ -426,10 +426,10 @@ namespace SmithAndSaga {
         GUILayout.BeginHorizontal();
         for (int i = 0; i < Stats.ResistTypes.Length; i++) {
           HitData.DamageType dt = Stats.ResistTypes[i];
-          bool orig2 = Stats.HasResist(sh.m_damageModifiers, dt);
+          bool hasResist = Stats.HasResist(sh.m_damageModifiers, dt);
           bool ovr = StatStore.IsOverridden(name, "res." + dt);
-          bool v = GUILayout.Toggle(orig2, " " + Stats.ResistLabels[i] + (ovr ? " *" : string.Empty), toggleStyle, GUILayout.Width(210));
-          if (v != orig2) {
+          bool v = GUILayout.Toggle(hasResist, " " + Stats.ResistLabels[i] + (ovr ? " *" : string.Empty), toggleStyle, GUILayout.Width(210));
+          if (v != hasResist) {
             // Going back to the original value removes the override instead of storing an equal
             // one, so "*" marks only real differences.
             if (v == StatStore.OriginalResist(name, dt)) StatStore.Reset(name, "res." + dt);
