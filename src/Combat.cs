@@ -104,19 +104,19 @@ internal static class Combat
                 || s.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft);
     }
 
-    public static BepInEx.Configuration.ConfigEntry<float> SpeedEntry(Skills.SkillType skill, bool twoHanded, bool secondary)
+    public static ConfigEntry<float> SpeedEntry(Skills.SkillType skill, bool twoHanded, bool secondary)
     {
         // A two-handed entry for the skill wins; otherwise the one-handed table is used, and null
         // means neither table has the skill.
         if (twoHanded)
         {
-            BepInEx.Configuration.ConfigEntry<float> entry;
+            ConfigEntry<float> entry;
             if ((secondary ? SnS.AnimSpeedSecondary2H : SnS.AnimSpeed2H).TryGetValue(skill, out entry))
             {
                 return entry;
             }
         }
-        return (secondary ? SnS.AnimSpeedSecondary : SnS.AnimSpeed).TryGetValue(skill, out BepInEx.Configuration.ConfigEntry<float> e) ? e : null;
+        return (secondary ? SnS.AnimSpeedSecondary : SnS.AnimSpeed).TryGetValue(skill, out ConfigEntry<float> e) ? e : null;
     }
 
     public static Skills.SkillType WeaponSkill(Character c)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -23,13 +25,13 @@ namespace SmithAndSaga
         /// </summary>
         private static SE_Stats effect;
         private static int effectHash;
-        private static System.Collections.Generic.HashSet<string> members;
+        private static HashSet<string> members;
 
         /// <summary>
         /// Thirty prefab names, three per index from 1 to 10. Names missing from ObjectDB are
         /// skipped in Apply.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> Candidates()
+        private static IEnumerable<string> Candidates()
         {
             for (int i = 1; i <= 10; i++)
             {
@@ -74,8 +76,8 @@ namespace SmithAndSaga
             {
                 // Holds shared m_name tokens, not prefab names, because Member compares against
                 // item.m_shared.m_name. It is filled only once.
-                members = new System.Collections.Generic.HashSet<string>();
-                var found = new System.Collections.Generic.List<string>();
+                members = new HashSet<string>();
+                var found = new List<string>();
 
                 foreach (var name in Candidates())
                 {
@@ -122,9 +124,9 @@ namespace SmithAndSaga
             /// Picks the first public static GetTooltip overload whose first parameter is an
             /// ItemData.
             /// </summary>
-            private static System.Reflection.MethodBase TargetMethod()
+            private static MethodBase TargetMethod()
             {
-                foreach (var m in typeof(ItemDrop.ItemData).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                foreach (var m in typeof(ItemDrop.ItemData).GetMethods(BindingFlags.Public | BindingFlags.Static))
                 {
                     if (m.Name == "GetTooltip" && m.GetParameters().Length > 0 && m.GetParameters()[0].ParameterType == typeof(ItemDrop.ItemData))
                     {

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -22,8 +25,8 @@ namespace SmithAndSaga
         /// written.
         /// </summary>
         public float Min, Max, Step;
-        public System.Func<Attack, float> Get;
-        public System.Action<Attack, float> Set;
+        public Func<Attack, float> Get;
+        public Action<Attack, float> Set;
     }
 
     /// <summary>
@@ -36,7 +39,7 @@ namespace SmithAndSaga
         /// Secondary entries allow up to 6, primary entries up to 5. There is no secondary finisher
         /// entry.
         /// </summary>
-        public static readonly System.Collections.Generic.List<MotionDef> Defs = new System.Collections.Generic.List<MotionDef>
+        public static readonly List<MotionDef> Defs = new List<MotionDef>
         {
             new MotionDef { Key = "primary.damage",     Label = "通常攻撃 ダメージ倍率",   Min = 0f, Max = 5f, Step = 0.05f, Get = a => a.m_damageMultiplier,         Set = (a, v) => a.m_damageMultiplier = v },
             new MotionDef { Key = "primary.finisher",   Label = "コンボ最後の一撃 倍率",     Min = 0f, Max = 5f, Step = 0.05f, Get = a => a.m_lastChainDamageMultiplier, Set = (a, v) => a.m_lastChainDamageMultiplier = v },
@@ -47,12 +50,12 @@ namespace SmithAndSaga
             new MotionDef { Key = "secondary.stagger",  Label = "副次攻撃 よろめき倍率",    Secondary = true, Min = 0f, Max = 6f, Step = 0.05f, Get = a => a.m_staggerMultiplier, Set = (a, v) => a.m_staggerMultiplier = v },
         };
 
-        private static readonly string FilePath = System.IO.Path.Combine(SnS.DataFolder, "motion.cfg");
+        private static readonly string FilePath = Path.Combine(SnS.DataFolder, "motion.cfg");
         /// <summary>
         /// Case-insensitive, so "clubs.primary.stagger" and "Clubs.primary.stagger" refer to the
         /// same entry.
         /// </summary>
-        private static readonly Dictionary<string, float> overrides = new Dictionary<string, float>(System.StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, float> overrides = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Keyed by Attack instance. Only the first value read for each key is stored, so a later
         /// pass never records an overridden value as the original.
@@ -61,7 +64,7 @@ namespace SmithAndSaga
         /// <summary>
         /// One entry per qualifying item, so the same group name can appear many times.
         /// </summary>
-        private static readonly System.Collections.Generic.List<KeyValuePair<string, ItemDrop.ItemData.SharedData>> weapons = new System.Collections.Generic.List<KeyValuePair<string, ItemDrop.ItemData.SharedData>>();
+        private static readonly List<KeyValuePair<string, ItemDrop.ItemData.SharedData>> weapons = new List<KeyValuePair<string, ItemDrop.ItemData.SharedData>>();
         private static bool dirty;
 
         /// <summary>
@@ -69,14 +72,14 @@ namespace SmithAndSaga
         /// "Axes2H", while a two-handed spear still gives "Spears".
         /// </summary>
         public static string Group(Skills.SkillType skill, bool twoHanded) =>
-            twoHanded && System.Array.IndexOf(SnS.SplitTwoHanded, skill) >= 0 ? skill + "2H" : skill.ToString();
+            twoHanded && Array.IndexOf(SnS.SplitTwoHanded, skill) >= 0 ? skill + "2H" : skill.ToString();
 
         public static void Load()
         {
             // Each line has the form "group.key = value". If a key appears twice, the later line
             // wins. motion.cfg, once written, is read in place of the baked lines, so a baked
             // override the player reset stays reset.
-            foreach (string line in (System.IO.File.Exists(FilePath) ? System.IO.File.ReadAllText(FilePath) :
+            foreach (string line in (File.Exists(FilePath) ? File.ReadAllText(FilePath) :
                                      "Axes.primary.finisher = 1\n" +
                                      "Axes.secondary.damage = 2\n" +
                                      "Axes.secondary.force = 1\n" +
@@ -101,7 +104,7 @@ namespace SmithAndSaga
                 // Lines with no '=' or with '=' first are skipped, and so is the empty piece after
                 // the final newline. Invariant culture makes "2.5" parse the same in locales that
                 // use a comma for decimals.
-                if (eq > 0 && float.TryParse(l.Substring(eq + 1).Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value))
+                if (eq > 0 && float.TryParse(l.Substring(eq + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
                     overrides[l.Substring(0, eq).Trim()] = value;
             }
         }
@@ -113,8 +116,8 @@ namespace SmithAndSaga
         {
             if (!dirty) return;
             dirty = false;
-            System.IO.Directory.CreateDirectory(SnS.DataFolder);
-            System.IO.File.WriteAllLines(FilePath, overrides.Select(kv => kv.Key + " = " + kv.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)));
+            Directory.CreateDirectory(SnS.DataFolder);
+            File.WriteAllLines(FilePath, overrides.Select(kv => kv.Key + " = " + kv.Value.ToString("R", CultureInfo.InvariantCulture)));
         }
 
         public static void Apply(ObjectDB db)

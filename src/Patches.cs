@@ -48,7 +48,7 @@ namespace SmithAndSaga
             // With no weapon the Unarmed skill is used and the attack counts as one-handed.
             Skills.SkillType st = w != null && w.m_shared != null ? w.m_shared.m_skillType : Skills.SkillType.Unarmed;
             bool secondary = (bool)fSecondary.GetValue(h);  // secondary attack uses its own entry
-            var entry = Combat.SpeedEntry(st, w != null ? Combat.IsTwoHanded(w.m_shared) : false, secondary);
+            var entry = Combat.SpeedEntry(st, w != null && Combat.IsTwoHanded(w.m_shared), secondary);
             // Without a speed entry for this skill and grip the speed stays unchanged at 1.
             return entry == null ? 1f : Combat.SpeedAt(entry.Value, Combat.SkillProgress(c, st));
         }

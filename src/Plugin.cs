@@ -34,7 +34,7 @@ namespace SmithAndSaga
         /// <summary>
         /// Holds the plugin's data files, such as motion.cfg.
         /// </summary>
-        internal static readonly string DataFolder = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "SmithAndSaga");
+        internal static readonly string DataFolder = Path.Combine(Paths.ConfigPath, "SmithAndSaga");
 
         internal static ConfigEntry<int> MaxItemLevel, ForgeLevelLock, WorkbenchLevelLock, OtherTableLevelLock, FixedUpgradeCost, UpgradeStationLevel;
         internal static ConfigEntry<float> ResPerLevelReduce, StatsIncrease;
@@ -183,7 +183,7 @@ namespace SmithAndSaga
         /// values write this file.
         /// </summary>
         private static ConfigFile FixedConfig() =>
-            new ConfigFile(System.IO.Path.Combine(BepInEx.Paths.CachePath, ModGuid + ".fixed.cfg"), false) { SaveOnConfigSet = false };
+            new ConfigFile(Path.Combine(Paths.CachePath, ModGuid + ".fixed.cfg"), false) { SaveOnConfigSet = false };
 
         /// <summary>
         /// Each row is section, key, serialized value. Rows naming a key that was never bound are
@@ -245,7 +245,7 @@ namespace SmithAndSaga
         /// <summary>
         /// Logs the full exception, including the stack trace.
         /// </summary>
-        private static void Step(string name, System.Action a)
+        private static void Step(string name, Action a)
         {
             try { a(); } catch (Exception e) { Log.LogError("Step '" + name + "' failed: " + e); }
         }

@@ -29,7 +29,7 @@ namespace SmithAndSaga
             // Returns before the item list is loaded, when m_items is still empty.
             if (db == null || db.m_items == null || db.m_items.Count == 0 || db.m_recipes == null) return;
 
-            var report = new System.Collections.Generic.List<string>();
+            var report = new List<string>();
 
             // The workbench is taken from the first recipe that uses it. When none exists no
             // recipe is created and stations stay unset.

@@ -489,7 +489,7 @@ namespace SmithAndSaga
         {
             private static MethodBase TargetMethod()
             {
-                foreach (System.Reflection.MethodInfo m in typeof(ItemDrop.ItemData)
+                foreach (MethodInfo m in typeof(ItemDrop.ItemData)
                     .GetMethods(BindingFlags.Static | BindingFlags.Public))
                 {
                     if (m.Name == "GetTooltip" && m.GetParameters().Length > 0

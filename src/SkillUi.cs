@@ -9,7 +9,7 @@ namespace SmithAndSaga {
     // +/- buttons per skill row, the exp pool text, and widening helpers for the skills dialog.
     internal static class SkillUi {
         private static SkillsDialog dlg;
-        private static TMPro.TMP_Text expText;
+        private static TMP_Text expText;
         private static bool dumped;
 
         private const float Extra = 72f;
@@ -273,7 +273,6 @@ namespace SmithAndSaga {
         private static void EnsureExp(SkillsDialog d) {
             // Created once and then reused across openings while the object still exists.
             if (expText != null) return;
-            var band = ScrollNode(d);
             var frame = Frame(d);
             if (frame == null) return;
             var src = d.m_totalSkillText;
