@@ -9,14 +9,14 @@ using Xunit;
 
 namespace SmithAndSaga.Tests
 {
-    /// <summary>J2, J3, J7, J14, J15, J16.</summary>
-    public class JobTests1
+    /// <summary>Recipes, secondary swaps, attack animation speed and skills.</summary>
+    public class RecipeCombatSkillTests
     {
         const float Dt = 0.02f;
         const Skills.SkillType Swords = Skills.SkillType.Swords, Axes = Skills.SkillType.Axes;
 
         /// <summary>Loads the plug-in before a test reads its settings.</summary>
-        public JobTests1() => _ = Host.World;
+        public RecipeCombatSkillTests() => _ = Host.World;
 
         /// <summary>The database pass again.</summary>
         static void Pass() => Traverse.Create(Host.World.Db).Method("Awake").GetValue();
@@ -52,7 +52,7 @@ namespace SmithAndSaga.Tests
             return target.m_lastHit;
         }
 
-        #region J2, J3 recipes
+        #region recipes
 
         [Fact]
         public void WoodenWeaponGetsOneWorkbenchRecipe()
@@ -128,7 +128,7 @@ namespace SmithAndSaga.Tests
 
         #endregion
 
-        #region J7 secondary swaps
+        #region secondary swaps
 
         [Fact]
         public void PickaxeSecondaryHitsBluntOnlyWithToolTierZero()
@@ -222,7 +222,7 @@ namespace SmithAndSaga.Tests
 
         #endregion
 
-        #region J14 animation speed
+        #region animation speed
 
         /// <summary>The animator speed a few frames into the attack, from 1; speed events are scaled only then.</summary>
         static float AttackSpeed(string prefab, bool secondary = false)
@@ -294,7 +294,7 @@ namespace SmithAndSaga.Tests
 
         #endregion
 
-        #region J15, J16 skills
+        #region skills
 
         [Fact]
         public void XpIsMultipliedAndDeathCostsNoSkill()

@@ -12,8 +12,8 @@ using SK = Skills.SkillType;
 
 namespace SmithAndSaga.Tests
 {
-    /// <summary>Set bonuses, wetproofing, item and motion edits and the crafting sort (J8-J13, J20).</summary>
-    public class JobTests2
+    /// <summary>Set bonuses, wetproofing, item and motion edits and the crafting sort.</summary>
+    public class SetBonusEditSortTests
     {
         static readonly int Wet = SEMan.s_statusEffectWet;
         static SEMan Se => Host.Player.GetSEMan();
@@ -56,7 +56,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J8_WarriorSetFromMixedMetalPiecesCutsHitsAndShowsInTooltip()
+        public void WarriorSetFromMixedMetalPiecesCutsHitsAndShowsInTooltip()
         {
             float health = Host.Player.m_health;
             HitData last = Host.Player.m_lastHit;
@@ -123,7 +123,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J9_MetalSeriesCarryTheirSetIronIsWetproofFlametalHelmetHasChestHeat()
+        public void MetalSeriesCarryTheirSetIronIsWetproofFlametalHelmetHasChestHeat()
         {
             foreach (string s in new[] { "Bronze", "Iron", "Flametal" })
                 foreach (string p in new[] { "Helmet" + s, "Armor" + s + "Chest", "Armor" + s + "Legs" })
@@ -174,7 +174,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J10_HomeSetFromAHatAndAGarmentWithLowerHomeStamina()
+        public void HomeSetFromAHatAndAGarmentWithLowerHomeStamina()
         {
             // The tunic has no home stamina modifier and goes on last, over the dress.
             Wearing(new[] { "HelmetHat1", "ArmorDress1", "ArmorTunic1" }, worn =>
@@ -195,7 +195,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J11_WetRefusedWhileWetproofAllowedWithoutAndDroppedBySeriesSet()
+        public void WetRefusedWhileWetproofAllowedWithoutAndDroppedBySeriesSet()
         {
             // The pointy hat is wetproof by the baked item edits.
             Wearing(new[] { "HelmetPointyHat" }, worn =>
@@ -215,7 +215,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J12_BakedItemEditsAreOnTheItems()
+        public void BakedItemEditsAreOnTheItems()
         {
             var helm = Host.World.Give("HelmetIron");
             try { Assert.Contains("$item_armor: 16", Tip(helm)); }
@@ -241,7 +241,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J13_BakedMotionMultipliersPerWeaponGroupTwoHandedApart()
+        public void BakedMotionMultipliersPerWeaponGroupTwoHandedApart()
         {
             Attack P(string p) => Host.Shared(p).m_attack;
             Attack S(string p) => Host.Shared(p).m_secondaryAttack;
@@ -256,7 +256,7 @@ namespace SmithAndSaga.Tests
         }
 
         [Fact]
-        public void J20_SortBarModesOrderCraftableFirstAndTheChoiceIsWritten()
+        public void SortBarModesOrderCraftableFirstAndTheChoiceIsWritten()
         {
             InventoryGui gui = Host.World.Gui;
             int mode = SnS.CraftSortMode.Value;
