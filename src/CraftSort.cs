@@ -249,7 +249,7 @@ namespace SmithAndSaga
             if (mode == 2)
             {
                 string[] covered = { "SwordIron", "ShieldBronzeBuckler", "HelmetBronze", "ArrowWood" };
-                for (int k = 0; k < 4; k++)
+                for (int k = 0; k < covered.Length; k++)
                 {
                     Sprite sp = ItemIcon(covered[k]);
                     // Falls back to a plain square when the item database or prefab isn't

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
@@ -11,7 +10,7 @@ namespace SmithAndSaga
 {
     internal static class StatStore
     {
-        public static readonly string Folder = Path.Combine(Paths.ConfigPath, "SmithAndSaga", "items");
+        public static readonly string Folder = Path.Combine(SnS.DataFolder, "items");
 
         /// <summary>
         /// Prefab name to its stat overrides. It holds the baked table plus any keys changed
